@@ -1,0 +1,3 @@
+namespace Cyvitro.Client.Models;
+
+public sealed record DeviceIdentity(string DeviceId, string DeviceName);
