@@ -41,3 +41,36 @@ public sealed record LocalGameState(
     string Status,
     string InstallLocation,
     LocalGameMapping? Mapping);
+
+public sealed record TokenSet(
+    string AccessToken,
+    string RefreshToken,
+    DateTimeOffset AccessExpiresAt,
+    DateTimeOffset RefreshExpiresAt,
+    long SessionId,
+    string DeviceId);
+
+public sealed record UserSummary(
+    long Id,
+    string Username,
+    string Email,
+    string Role,
+    string AccountType,
+    string? Avatar,
+    int Level,
+    int Xp);
+
+public sealed record LoginResult(
+    bool TwoFactorRequired,
+    string? ChallengeToken,
+    TokenSet? Tokens,
+    UserSummary? User,
+    string Message);
+
+public sealed record WebSessionHandoff(
+    string Code,
+    string ConsumeUrl,
+    string Redirect,
+    int ExpiresIn,
+    bool OneTime,
+    bool CodeInUrl);

@@ -15,7 +15,7 @@ namespace Cyvitro.Client.Services;
 public sealed class CyvitroApiClient : IDisposable
 {
     public const string ClientVersion = "0.20.0-alpha.10";
-    public static readonly Uri BaseUri = new("https://cyvitro.com/api/v1/");
+    public static readonly Uri BaseUri = new(Environment.GetEnvironmentVariable("CYVITRO_API_URL") ?? "https://cyvitro.com/api/v1/");
     private readonly HttpClient _http;
     private DeviceIdentity _device;
 
