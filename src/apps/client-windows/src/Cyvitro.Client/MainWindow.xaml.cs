@@ -345,8 +345,8 @@ public partial class MainWindow : Window
     }
 
     private static bool IsCyvitroHost(string host)
-        => string.Equals(host, "gamehub.example", StringComparison.OrdinalIgnoreCase) ||
-           string.Equals(host, "www.gamehub.example", StringComparison.OrdinalIgnoreCase);
+        => string.Equals(host, "cyvitro.com", StringComparison.OrdinalIgnoreCase) ||
+           string.Equals(host, "www.cyvitro.com", StringComparison.OrdinalIgnoreCase);
 
     private async void WebView_NavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs e)
     {
