@@ -38,7 +38,7 @@ public sealed class UpdateService : IDisposable
 
     public async Task<UpdateRelease?> CheckAsync(CancellationToken token = default)
     {
-        var address = new Uri(ManifestAddress);
+        var address = new Uri(Environment.GetEnvironmentVariable("CYVITRO_UPDATE_MANIFEST_URL") ?? ManifestAddress);
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
         cancellation.CancelAfter(TimeSpan.FromSeconds(12));
         using var response = await _client.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, cancellation.Token);
