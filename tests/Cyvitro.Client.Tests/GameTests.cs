@@ -87,6 +87,8 @@ public class GameTests
         var marker = Path.Combine(Path.GetDirectoryName(executable)!, "launched.txt");
         for (var i = 0; i < 100 && !File.Exists(marker); i++) await Task.Delay(100);
         Assert.True(File.Exists(marker));
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => launcher.LaunchAsync(contract with { Allowed = false }, state));
+        Assert.Equal("Bu oyun için başlatma izni verilmedi.", refused.Message);
 
         File.AppendAllText(executable, "# değişti\n");
         await Assert.ThrowsAsync<InvalidOperationException>(() => launcher.LaunchAsync(contract, state));

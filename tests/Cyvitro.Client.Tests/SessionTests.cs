@@ -28,6 +28,12 @@ public class SessionTests
         var refused = await Assert.ThrowsAsync<ApiException>(() => api.RefreshAsync(storedBeforeLogout));
         Assert.Equal("invalid_or_expired_token", refused.Code);
         Assert.False(await new SessionService(api, new CredentialStore()).TryRestoreAsync());
+
+        var idle = await TestHost.SignInAsync(api, "deniz", "Deniz-Parola-1");
+        var expired = new SessionService(api, new CredentialStore());
+        expired.SetAuthenticated(idle.Tokens! with { AccessToken = "suresi-dolmus", AccessExpiresAt = DateTimeOffset.UtcNow.AddMinutes(-1) }, idle.User!);
+        await expired.LogoutAsync();
+        Assert.Equal(401, (await Assert.ThrowsAsync<ApiException>(() => api.RefreshAsync(idle.Tokens!.RefreshToken))).StatusCode);
     }
 
     [Fact]

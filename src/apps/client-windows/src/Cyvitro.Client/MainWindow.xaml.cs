@@ -379,6 +379,7 @@ public partial class MainWindow : Window
         var elapsedMs = _webNavigationWatch.IsRunning ? _webNavigationWatch.ElapsedMilliseconds : -1L;
         _webNavigationWatch.Stop();
         AppLog.Write($"Web navigation completed: success={e.IsSuccess}; elapsed_ms={elapsedMs}; path={(uri is not null && TrustedNavigationPolicy.IsCyvitroHttps(uri) ? uri.AbsolutePath : "external-or-blank")}");
+        if (!e.IsSuccess && e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled && WebLoadingOverlay.Visibility != Visibility.Visible) return;
         if (!e.IsSuccess)
         {
             WebLoadingOverlay.Visibility = Visibility.Collapsed;

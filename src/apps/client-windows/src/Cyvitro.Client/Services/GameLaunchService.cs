@@ -14,7 +14,7 @@ public sealed class GameLaunchService
     public async Task LaunchAsync(LaunchContract contract, LocalGameState state)
     {
         if (!contract.Allowed || !state.ReadyToLaunch)
-            throw new InvalidOperationException(state.Status);
+            throw new InvalidOperationException(contract.Allowed ? state.Status : "Bu oyun için başlatma izni verilmedi.");
 
         if (GameLibraryService.IsNative(contract))
         {

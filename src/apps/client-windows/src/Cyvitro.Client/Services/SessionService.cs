@@ -73,7 +73,7 @@ public sealed class SessionService
         {
             try
             {
-                await _api.LogoutAsync(_tokens.AccessToken);
+                await _api.LogoutAsync((await EnsureAccessTokenAsync())!);
             }
             catch (Exception ex)
             {
