@@ -214,7 +214,7 @@ public sealed class UpdateService : IDisposable
                         throw new InvalidDataException("Kurulum dosyasi eksik indi.");
                     }
 
-                    var actual = Convert.FromHexString(Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant());
+                    var actual = sha.GetHashAndReset();
                     var expected = Convert.FromHexString(release.Sha256);
                     if (!CryptographicOperations.FixedTimeEquals(actual, expected))
                     {
